@@ -418,10 +418,6 @@ namespace QHDom
 
         private bool readQHActive()
         {
-            string userentry = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
-            RegistrySecurity regsec = new System.Security.AccessControl.RegistrySecurity();
-            regsec.AddAccessRule(new RegistryAccessRule(userentry, RegistryRights.QueryValues | RegistryRights.SetValue | RegistryRights.CreateSubKey | RegistryRights.EnumerateSubKeys | RegistryRights.Notify | RegistryRights.ReadPermissions, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
-
             string IsActive = "false";
             RegistryKey regKey = null;
             try
@@ -450,10 +446,6 @@ namespace QHDom
 
         private void writeQHActive(bool isActive)
         {
-            string userentry = System.Environment.UserDomainName + "\\" + System.Environment.UserName;
-            RegistrySecurity regsec = new System.Security.AccessControl.RegistrySecurity();
-            regsec.AddAccessRule(new RegistryAccessRule(userentry, RegistryRights.QueryValues | RegistryRights.SetValue | RegistryRights.CreateSubKey | RegistryRights.EnumerateSubKeys | RegistryRights.Notify | RegistryRights.ReadPermissions, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
-
             RegistryKey regKey = null;
             try
             {
@@ -556,7 +548,7 @@ namespace QHDom
 
         
 
-        [DllImport("wininet", SetLastError = true, CharSet = CharSet.Auto)]
+        [DllImport("wininet", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool CreateUrlCacheEntry(
             [MarshalAs(UnmanagedType.LPWStr)] string lpszUrlName,
             int dwExpectedFileSize,
@@ -565,7 +557,7 @@ namespace QHDom
             int dwReserved);
 
 
-        [DllImport("wininet", SetLastError = true, CharSet = CharSet.Auto)]
+        [DllImport("wininet", SetLastError = true, CharSet = CharSet.Unicode)]
         private static extern bool CommitUrlCacheEntry(
             [MarshalAs(UnmanagedType.LPWStr)] string lpszUrlName,
             char[] lpszFileName,
