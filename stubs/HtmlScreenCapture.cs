@@ -1,6 +1,7 @@
 // Stand-in for WindowsLive.Writer.Api.HtmlScreenCapture, a renderer that is not rebuilt here:
 // CaptureHtml draws the URL on a white bitmap of the content width by MaximumHeight and raises
-// HtmlScreenCaptureAvailable, completed, before it returns.
+// HtmlScreenCaptureAvailable, completed, before it returns. One capture at a time: libgdiplus draws
+// text with pango, which is not thread-safe.
 using System;
 using System.Drawing;
 
@@ -22,6 +23,7 @@ namespace WindowsLive.Writer.Api
 
     public class HtmlScreenCapture
     {
+        private static readonly object Renderer = new object();
         private readonly Uri _url;
         private readonly int _contentWidth;
 
@@ -37,6 +39,7 @@ namespace WindowsLive.Writer.Api
 
         public void CaptureHtml(int timeoutMs)
         {
+            lock (Renderer)
             using (Bitmap bitmap = new Bitmap(_contentWidth, MaximumHeight))
             {
                 using (Graphics g = Graphics.FromImage(bitmap))
