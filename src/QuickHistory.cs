@@ -61,7 +61,6 @@ namespace QHDom
             RegistryKey key2 = Registry.LocalMachine.OpenSubKey(BHOKEYNAME, true);
             RegistryKey key3 = key2.CreateSubKey(str3);
             // Une valeur toute bête ne servant pas à grand chose
-            key3 = key2.CreateSubKey(str3);
             key3.SetValue(null, str2);
             key3.SetValue("Active", true);
             // On ferme la clé, c'est mieux
@@ -78,7 +77,9 @@ namespace QHDom
             RegistryKey key1 = Registry.LocalMachine.OpenSubKey(BHOKEYNAME, true);
             key1.DeleteSubKey(c);
             key1.Close();
-            Registry.ClassesRoot.CreateSubKey("CLSID").DeleteSubKeyTree(c);
+            RegistryKey key2 = Registry.ClassesRoot.CreateSubKey("CLSID");
+            key2.DeleteSubKeyTree(c);
+            key2.Close();
         }
 
         #region ajouts
@@ -357,7 +358,8 @@ namespace QHDom
             
             // Récupère l'image du thumb
             IHTMLElement thumb = doc.getElementById("qh_thumb_img_" + num);
-            string href = (string)thumb.parentElement.getAttribute("href", 0);
+            // le lien du bookmark : l'ancre n'a pas de href tant qu'aucune capture n'a abouti
+            string href = System.Web.HttpUtility.UrlDecode(getQHHRef(doc.getElementById("bkmk_href_" + num).getAttribute("href", 0).ToString()));
 
             ScreenCapture sc = new ScreenCapture(thumb, href);
             sc.TakeScreen();
@@ -405,9 +407,10 @@ namespace QHDom
             if (href.Contains("url?url="))
             {
                 int start = href.IndexOf("url?url=") + "url?url=".Length;
-                // la dernière chaine de caractère possible passée par Google est "&ei="
-                // la recherche de cette chaine commence à la position 35
-                int end = href.IndexOf("&ei=", 35);
+                // la dernière chaine de caractère possible passée par Google est "&ei=" ; sans elle, le lien va jusqu'au bout
+                int end = href.IndexOf("&ei=", start);
+                if (end < 0)
+                    end = href.Length;
 
                 // on récupère ainsi l'adresse du lien entier de la page dans une sous chaine de caractère
                 result = href.Substring(start, end - start);
@@ -641,11 +644,11 @@ namespace QHDom
                     _hsc.HtmlScreenCaptureAvailable += new HtmlScreenCaptureAvailableHandler(_hsc_HtmlScreenCaptureAvailable);
                     _hsc.CaptureHtml(200000);
                 }
-                catch (NullReferenceException excep)
+                catch (SystemException excep)
                 {
                     Debug.WriteLine(excep);
 
-                    // Pas de page caché : urlFormatNotSupported est l'image par défaut, Le cadre de rafraichissement reste disponible pour le refaire par la suite
+                    // Pas de page capturée (url invalide...) : urlFormatNotSupported est l'image par défaut, Le cadre de rafraichissement reste disponible pour le refaire par la suite
                     try
                     {
                         _eleThumbImg.setAttribute("src", this.urlFormatNotSupported, 0);
@@ -679,6 +682,7 @@ namespace QHDom
                 return;
 
             Image img = null;
+            Image thumb = null;
 
             try
             {
@@ -686,7 +690,7 @@ namespace QHDom
                 img = clipImage(e.Bitmap);
 
                 // reduit l'image de 50 pourcent
-                Image thumb = GenerateThumbnail(img, 50);
+                thumb = GenerateThumbnail(img, 50);
 
                 
                 
@@ -705,6 +709,7 @@ namespace QHDom
                 System.IO.MemoryStream mem = new System.IO.MemoryStream();
                 thumb.Save(mem, ImageFormat.Png);
                 int int_size = (int)mem.Length;
+                mem.Dispose();
 
                 bool success = CreateUrlCacheEntry(
                     lpszUrlName,        // URL 
@@ -784,6 +789,7 @@ namespace QHDom
             {
                 if (mre != null) mre.Set();
                 if (img != null) img.Dispose();
+                if (thumb != null) thumb.Dispose();
                 Dispose();
             }
         }
@@ -870,7 +876,7 @@ namespace QHDom
             }
             finally
             {
-                if (pCacheEntryInfo.ToInt32() > 0)
+                if (pCacheEntryInfo != IntPtr.Zero)
                 {
                     try
                     {

@@ -143,7 +143,7 @@ namespace QHDom.Tests
         {
             Start();
             IHTMLDocument3 doc = Load();
-            string[] links = { "http://www.example.org/page?id=7", "http://www.example.net/" };
+            string[] links = { "http://www.example.org/page?id=7", "http://www.example.net/", "http://www.example.com/" };
             string[] files = new string[links.Length];
             for (int i = 0; i < links.Length; i++)
             {
