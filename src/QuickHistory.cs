@@ -49,37 +49,36 @@ namespace QHDom
         }
 
         [ComRegisterFunction]
-        private static void RegisterServer(String str1)
+        private static void RegisterServer(String registryKeyName)
         {
-            String str2 = "Quick History for Google 0.3";
-            String str3;
-            str3 = str1.Substring(24);
-            RegistryKey key1 = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + str3);
-            key1.SetValue(null, str2);
+            String bhoName = "Quick History for Google 0.3";
+            String clsid = registryKeyName.Substring(24);
+            RegistryKey clsidKey = Registry.ClassesRoot.CreateSubKey(@"CLSID\" + clsid);
+            clsidKey.SetValue(null, bhoName);
 
             // On crée la clé de registre servant à enregistrer le BHO dans LocalMachine
-            RegistryKey key2 = Registry.LocalMachine.OpenSubKey(BHOKEYNAME, true);
-            RegistryKey key3 = key2.CreateSubKey(str3);
+            RegistryKey bhoKey = Registry.LocalMachine.OpenSubKey(BHOKEYNAME, true);
+            RegistryKey bhoClsidKey = bhoKey.CreateSubKey(clsid);
             // Une valeur toute bête ne servant pas à grand chose
-            key3.SetValue(null, str2);
-            key3.SetValue("Active", true);
+            bhoClsidKey.SetValue(null, bhoName);
+            bhoClsidKey.SetValue("Active", true);
             // On ferme la clé, c'est mieux
-            key3.Close();
-            key2.Close();
-            key1.Close();
+            bhoClsidKey.Close();
+            bhoKey.Close();
+            clsidKey.Close();
 
         }
 
         [ComUnregisterFunction]
-        private static void UnregisterServer(String str1)
+        private static void UnregisterServer(String registryKeyName)
         {
-            String c = str1.Substring(24);
-            RegistryKey key1 = Registry.LocalMachine.OpenSubKey(BHOKEYNAME, true);
-            key1.DeleteSubKey(c);
-            key1.Close();
-            RegistryKey key2 = Registry.ClassesRoot.CreateSubKey("CLSID");
-            key2.DeleteSubKeyTree(c);
-            key2.Close();
+            String clsid = registryKeyName.Substring(24);
+            RegistryKey bhoKey = Registry.LocalMachine.OpenSubKey(BHOKEYNAME, true);
+            bhoKey.DeleteSubKey(clsid);
+            bhoKey.Close();
+            RegistryKey clsidRootKey = Registry.ClassesRoot.CreateSubKey("CLSID");
+            clsidRootKey.DeleteSubKeyTree(clsid);
+            clsidRootKey.Close();
         }
 
         #region ajouts
