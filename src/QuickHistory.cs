@@ -137,25 +137,24 @@ namespace QHDom
                             HtmlEventProxy.Create("onclick", isActive, ActiveClickHandler);
 
                             // temoin active => on aditionne le code d'amelioration
-                            bool chkActive = false;
-                            chkActive = readQHActive();
+                            bool chkActive = readQHActive();
                             (isActive as mshtml.IHTMLInputElement).@checked = chkActive;
 
                             if (chkActive)
                             {
                                 // Recupere l'element des bookmark
                                 IHTMLElement eleHref = null;
-                                IHTMLElement _eleHref = null;
+                                IHTMLElement eleView = null;
                                 IHTMLDOMNode eleRoot = null;
                                 int i = 0;
 
                                 while ((eleHref = doc.getElementById("bkmk_href_" + i)) != null)
                                 {
-                                    _eleHref = doc.getElementById("bkmk_view_" + i);
-                                    if (_eleHref != null)
+                                    eleView = doc.getElementById("bkmk_view_" + i);
+                                    if (eleView != null)
                                     {
                                         // on récupère le nœud documentaire parent
-                                        eleRoot = (IHTMLDOMNode)_eleHref.parentElement.parentElement;
+                                        eleRoot = (IHTMLDOMNode)eleView.parentElement.parentElement;
                                         if (eleRoot != null)
                                         {
 
@@ -348,7 +347,7 @@ namespace QHDom
             HtmlEventProxy eventProxy = sender as HtmlEventProxy;
             
             // et récupère l'élément img
-            IHTMLElement img = eventProxy.HTMLElement as IHTMLElement;
+            IHTMLElement img = eventProxy.HTMLElement;
 
             string num = img.id.Substring("qh_reload_img_".Length);
 
@@ -370,7 +369,7 @@ namespace QHDom
             HtmlEventProxy event_proxy = sender as HtmlEventProxy;
 
             // et récupère l'élément div
-            IHTMLElement div = event_proxy.HTMLElement as IHTMLElement;
+            IHTMLElement div = event_proxy.HTMLElement;
 
             string num = div.id.Substring("qh_thumb_div_".Length);
 
@@ -385,7 +384,7 @@ namespace QHDom
             HtmlEventProxy event_proxy = sender as HtmlEventProxy;
 
             // et récupère l'élément div
-            IHTMLElement div = event_proxy.HTMLElement as IHTMLElement;
+            IHTMLElement div = event_proxy.HTMLElement;
 
             string num = div.id.Substring("qh_thumb_div_".Length);
 
@@ -442,7 +441,7 @@ namespace QHDom
                 if (regKey != null)
                     regKey.Close();
             }
-            return (IsActive.ToUpper().Contains("TRUE")) ? true : false;
+            return IsActive.ToUpper().Contains("TRUE");
         }
 
 
@@ -730,8 +729,7 @@ namespace QHDom
                     // (retranscrit dans les Options Internet en bas de la fenêtre)
                     FILETIME expire_date = new FILETIME();
                     FILETIME modified_date = new FILETIME();
-                    DateTime expire = DateTime.Now;
-                    expire = expire.AddDays(60);
+                    DateTime expire = DateTime.Now.AddDays(60);
                     long fileTimeLong = expire.ToFileTimeUtc();
 
                     expire_date.dwLowDateTime = (int)(fileTimeLong & 0xffffffff);
@@ -870,7 +868,7 @@ namespace QHDom
                 success = GetUrlCacheEntryInfo(url, pCacheEntryInfo, out cbCacheEntryInfo);
                 if (success)
                 {
-                    return ((QHDom.ScreenCapture.INTERNET_CACHE_ENTRY_INFO)Marshal.PtrToStructure(pCacheEntryInfo, typeof(INTERNET_CACHE_ENTRY_INFO)));
+                    return (INTERNET_CACHE_ENTRY_INFO)Marshal.PtrToStructure(pCacheEntryInfo, typeof(INTERNET_CACHE_ENTRY_INFO));
                 }
             }
             finally
