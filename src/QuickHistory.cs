@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Windows.Forms;
 using System.Threading;
 using System.Security;
-using System.Security.AccessControl;
 using System.Reflection;
 
 using System.IO;
